@@ -40,7 +40,13 @@ public static class StubServer
         }).ToList();
 
         IResult Error(int status, string code) => Results.Json(new { error = code }, statusCode: status);
-        bool Authorized(HttpRequest req) => keys.ContainsKey(req.Headers["X-Api-Key"].ToString());
+        // Every call but pairing needs a key this server issued.
+        IResult Guarded(HttpRequest req, Func<IResult> handle)
+        {
+            lock (gate) return keys.ContainsKey(req.Headers["X-Api-Key"].ToString()) ? handle() : Error(401, "invalid_api_key");
+        }
+        IResult OnJob(HttpRequest req, string jobId, Func<Job, IResult> handle)
+            => Guarded(req, () => jobs.Find(j => j.Id == jobId) is { } job ? handle(job) : Error(404, "job_not_found"));
 
         var api = app.MapGroup("/api/device");
         api.MapPost("/pair", (PairRequest body) =>
@@ -55,54 +61,29 @@ public static class StubServer
                 return Results.Json(new { apiKey = key, deviceName = name });
             }
         });
-        api.MapGet("/bootstrap", (HttpRequest req) =>
+        api.MapGet("/bootstrap", (HttpRequest req) => Guarded(req, () => Results.Json(seed["org"])));
+        api.MapGet("/print-jobs", (HttpRequest req, int? limit) => Guarded(req,
+            () => Results.Json(jobs.Where(j => !j.Claimed && !j.Done).Take(limit ?? 100).Select(j => j.Pending).ToList())));
+        api.MapPost("/print-jobs/claim", (HttpRequest req) => Guarded(req, () =>
         {
-            lock (gate) return Authorized(req) ? Results.Json(seed["org"]) : Error(401, "invalid_api_key");
-        });
-        api.MapGet("/print-jobs", (HttpRequest req, int? limit) =>
+            var job = jobs.FirstOrDefault(j => !j.Claimed && !j.Done);
+            if (job == null) return Results.NoContent();
+            job.Claimed = true;
+            return Results.Json(job.Pending);
+        }));
+        api.MapPost("/print-jobs/{jobId}/progress", (HttpRequest req, string jobId, Report body) => OnJob(req, jobId, job =>
         {
-            lock (gate)
-            {
-                if (!Authorized(req)) return Error(401, "invalid_api_key");
-                return Results.Json(jobs.Where(j => !j.Claimed && !j.Done).Take(limit ?? 100).Select(j => j.Pending).ToList());
-            }
-        });
-        api.MapPost("/print-jobs/claim", (HttpRequest req) =>
+            Mark(job, body.printedIds);
+            return Results.Json(new { ok = true });
+        }));
+        api.MapPost("/print-jobs/{jobId}/complete", (HttpRequest req, string jobId, Report body) => OnJob(req, jobId, job =>
         {
-            lock (gate)
-            {
-                if (!Authorized(req)) return Error(401, "invalid_api_key");
-                var job = jobs.FirstOrDefault(j => !j.Claimed && !j.Done);
-                if (job == null) return Results.NoContent();
-                job.Claimed = true;
-                return Results.Json(job.Pending);
-            }
-        });
-        api.MapPost("/print-jobs/{jobId}/progress", (HttpRequest req, string jobId, Report body) =>
-        {
-            lock (gate)
-            {
-                if (!Authorized(req)) return Error(401, "invalid_api_key");
-                var job = jobs.Find(j => j.Id == jobId);
-                if (job == null) return Error(404, "job_not_found");
-                Mark(job, body.printedIds);
-                return Results.Json(new { ok = true });
-            }
-        });
-        api.MapPost("/print-jobs/{jobId}/complete", (HttpRequest req, string jobId, Report body) =>
-        {
-            lock (gate)
-            {
-                if (!Authorized(req)) return Error(401, "invalid_api_key");
-                var job = jobs.Find(j => j.Id == jobId);
-                if (job == null) return Error(404, "job_not_found");
-                Mark(job, body.printedIds);
-                // Done when no row is left; otherwise pending again with the rest.
-                job.Claimed = false;
-                if (job.Done) jobs.Remove(job);
-                return Results.Json(new { ok = true, done = job.Done });
-            }
-        });
+            Mark(job, body.printedIds);
+            // Done when no row is left; otherwise pending again with the rest.
+            job.Claimed = false;
+            if (job.Done) jobs.Remove(job);
+            return Results.Json(new { ok = true, done = job.Done });
+        }));
         app.MapGet("/printer/latest.json", () => Results.Json(seed["latest"]));
         return app;
     }

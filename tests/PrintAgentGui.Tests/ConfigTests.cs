@@ -48,3 +48,15 @@ public class ConfigTests
         Assert.Same(only, cfg.ActiveTemplate());
     }
 }
+
+public class FileLogTests
+{
+    [Fact]
+    public void Write_appends_to_the_daily_file_in_the_log_folder()
+    {
+        FileLog.Write("warn", "update check: test line");
+
+        var file = Path.Combine(AppInfo.LogDir, DateTime.Now.ToString("yyyy-MM-dd") + ".log");
+        Assert.Contains(File.ReadAllLines(file), l => l.EndsWith("[warn] update check: test line"));
+    }
+}

@@ -51,13 +51,15 @@ public class PrinterTests
     {
         var cfg = FilePrinter(out var port);
         cfg.copies = 2;
+        // As the window does: one instance opens the port, a new one prints, another closes it on exit.
+        Assert.True(new PrinterService(cfg, "6543210").Open());
         var printer = new PrinterService(cfg, "6543210");
         var done = new List<(string, bool)>();
         printer.LabelDone += (it, ok) => done.Add((it.asset_id, ok));
-        Assert.True(printer.Open());
 
         var (printed, failed) = printer.Print([Item("a-1", "A600000000000000000000A1"), Item("a-2", "A600000000000000000000A2")]);
-        printer.Close();
+        new PrinterService(cfg, "").Close();
+        Assert.Equal(1, new PrinterService(cfg, "").Print([Item("a-3", "")]).failed);
 
         Assert.Equal((2, 0), (printed.Count, failed));
         Assert.Equal(new[] { ("a-1", true), ("a-2", true) }, done);
