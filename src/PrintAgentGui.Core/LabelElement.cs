@@ -6,7 +6,7 @@ namespace PrintAgentGui;
 public class LabelElement : ObservableObject
 {
     private string _type = "name";
-    public string type { get => _type; set { if (Set(ref _type, value)) { Raise(nameof(IsQr)); Raise(nameof(Label)); } } }
+    public string type { get => _type; set => Set(ref _type, value); }
     private bool _show = true;
     public bool show { get => _show; set => Set(ref _show, value); }
     private double _x, _y, _w, _h;
