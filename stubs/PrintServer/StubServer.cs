@@ -1,6 +1,5 @@
 // Part of the server stand-in (see Program.cs): the endpoints and their state.
 using System.Security.Cryptography;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace PrintServer;
