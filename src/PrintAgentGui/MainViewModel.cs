@@ -478,7 +478,7 @@ public class MainViewModel : ObservableObject   // implements INotifyPropertyCha
     // to the server in small batches so dashboards/agent heartbeats update mid-queue.
     private readonly Dictionary<string, List<string>> _progressBuf = new();
     private readonly object _progressLock = new();
-    private bool _flushingProgress;
+    private readonly SemaphoreSlim _progressGate = new(1, 1);
     private bool _flushingCompletions;
     private const string PrintingStatus = "Хэвлэж байна";
 
@@ -499,13 +499,10 @@ public class MainViewModel : ObservableObject   // implements INotifyPropertyCha
 
     private async Task FlushProgress()
     {
-        lock (_progressLock)
-        {
-            // Only one flusher runs at a time. Ids banked during a flush are picked up by the
-            // running loop.
-            if (_flushingProgress || _api == null) return;
-            _flushingProgress = true;
-        }
+        if (_api == null) return;
+        // Only one flusher runs at a time. A caller waits for the running flush and then sends
+        // what is left, so once it returns every id banked before the call has been sent or stored.
+        await _progressGate.WaitAsync();
         try
         {
             while (true)
@@ -545,7 +542,7 @@ public class MainViewModel : ObservableObject   // implements INotifyPropertyCha
         }
         finally
         {
-            lock (_progressLock) _flushingProgress = false;
+            _progressGate.Release();
         }
     }
 
@@ -677,7 +674,8 @@ public class MainViewModel : ObservableObject   // implements INotifyPropertyCha
         AddLog(LogLevel.Success, $"Автомат хэвлэлт асаалттай — {Math.Max(1, _cfg.pollSeconds)}с тутам дарааллыг шалгана.");
         // Captures this run's token. StopPolling cancels only that token, and a later start
         // creates a new source.
-        _ = Task.Run(() => PollLoop(_pollCts.Token));
+        var ct = _pollCts.Token;
+        _ = Task.Run(() => PollLoop(ct));
     }
 
     private void StopPolling()
@@ -841,6 +839,7 @@ public class MainViewModel : ObservableObject   // implements INotifyPropertyCha
     private async Task<bool> OpenPrinterGated()
     {
         await _printGate.WaitAsync();
+        var timedOut = false;
         try
         {
             var task = Task.Run(() =>
@@ -859,13 +858,19 @@ public class MainViewModel : ObservableObject   // implements INotifyPropertyCha
                 return true;
             });
             // After 15 s this gives up and returns false. The open keeps running in the
-            // background, and a later success can still set _printerOpen.
-            if (await Task.WhenAny(task, Task.Delay(15000)) != task) return false;
+            // background, and a later success can still set _printerOpen; the gate is freed only
+            // once it really ends.
+            if (await Task.WhenAny(task, Task.Delay(15000)) != task)
+            {
+                timedOut = true;
+                _ = task.ContinueWith(_ => _printGate.Release());
+                return false;
+            }
             return await task;
         }
         finally
         {
-            _printGate.Release();
+            if (!timedOut) _printGate.Release();
         }
     }
 
