@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.ComponentModel;
-using System.Media;
 using System.Threading;
-using System.Windows;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 
@@ -67,7 +65,7 @@ public class MainViewModel : ObservableObject   // implements INotifyPropertyCha
         AddTemplateCommand = new RelayCommand(AddTemplate);
         DeleteTemplateCommand = new RelayCommand(DeleteTemplate);
         SelectPrintTab = new RelayCommand(() => ActiveTab = "print");
-        SelectPreviewTab = new RelayCommand(() => { ActiveTab = "preview"; Preview(); });
+        SelectPreviewTab = new RelayCommand(() => { ActiveTab = "preview"; _ = Preview(); });
         SelectLogTab = new RelayCommand(() => ActiveTab = "log");
         SelectSettingsTab = new RelayCommand(() => ActiveTab = "settings");
 
@@ -112,7 +110,7 @@ public class MainViewModel : ObservableObject   // implements INotifyPropertyCha
                 _cfg.selectedTemplate = value.name;
                 HookTemplate(value);
                 Raise(nameof(Elements));
-                Preview();
+                _ = Preview();
             }
         }
     }
