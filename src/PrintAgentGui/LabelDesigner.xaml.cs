@@ -13,10 +13,10 @@ public partial class LabelDesigner
 {
     public LabelDesigner() => InitializeComponent();
 
-    public static readonly DependencyProperty TemplateProperty =
-        DependencyProperty.Register(nameof(Template), typeof(LabelTemplate), typeof(LabelDesigner),
+    public static readonly DependencyProperty LabelTemplateProperty =
+        DependencyProperty.Register(nameof(LabelTemplate), typeof(LabelTemplate), typeof(LabelDesigner),
             new PropertyMetadata(null, (d, _) => ((LabelDesigner)d).Rebuild()));
-    public LabelTemplate? Template { get => (LabelTemplate?)GetValue(TemplateProperty); set => SetValue(TemplateProperty, value); }
+    public LabelTemplate? LabelTemplate { get => (LabelTemplate?)GetValue(LabelTemplateProperty); set => SetValue(LabelTemplateProperty, value); }
 
     public event EventHandler? Changed;
     public event EventHandler<LabelElement?>? SelectionChanged;
@@ -27,7 +27,7 @@ public partial class LabelDesigner
     public void Rebuild()
     {
         Cv.Children.Clear();
-        var t = Template;
+        var t = LabelTemplate;
         if (t == null) return;
         // Fits the sheet into about 440 by 230 pixels, but never below 3 px per mm; e.g. 100 x 50
         // mm gives min(4.4, 4.6) = 4.4. Dimensions under 1 mm count as 1 to avoid dividing by
@@ -68,8 +68,8 @@ public partial class LabelDesigner
         {
             // Keeps at least 1 mm of width (0.5 mm of height) on the label so the box stays
             // reachable; the result is rounded to 0.1 mm.
-            el.x = Clamp(el.x + e.HorizontalChange / _scale, 0, Template!.widthMm - 1);
-            el.y = Clamp(el.y + e.VerticalChange / _scale, 0, Template!.heightMm - 0.5);
+            el.x = Clamp(el.x + e.HorizontalChange / _scale, 0, LabelTemplate!.widthMm - 1);
+            el.y = Clamp(el.y + e.VerticalChange / _scale, 0, LabelTemplate!.heightMm - 0.5);
             Canvas.SetLeft(box, el.x * _scale);
             Canvas.SetTop(box, el.y * _scale);
             Changed?.Invoke(this, EventArgs.Empty);
@@ -89,8 +89,8 @@ public partial class LabelDesigner
         {
             // Minimum 2 x 1.5 mm; the maximum is the space from the current position to the label
             // edge, so a box never extends past the sheet.
-            el.w = Clamp(el.w + e.HorizontalChange / _scale, 2, Template!.widthMm - el.x);
-            el.h = Clamp(el.h + e.VerticalChange / _scale, 1.5, Template!.heightMm - el.y);
+            el.w = Clamp(el.w + e.HorizontalChange / _scale, 2, LabelTemplate!.widthMm - el.x);
+            el.h = Clamp(el.h + e.VerticalChange / _scale, 1.5, LabelTemplate!.heightMm - el.y);
             box.Width = el.w * _scale;
             box.Height = el.h * _scale;
             Changed?.Invoke(this, EventArgs.Empty);

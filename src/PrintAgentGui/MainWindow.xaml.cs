@@ -11,8 +11,6 @@ public partial class MainWindow
     public MainWindow()
     {
         InitializeComponent();
-        // LabelDesigner.Template hides Control.Template, so its binding is made here and not in XAML.
-        Designer.SetBinding(LabelDesigner.TemplateProperty, new Binding(nameof(MainViewModel.ActiveTpl)));
         Designer.Changed += (_, _) => Vm?.RefreshPreview();
         Designer.SelectionChanged += (_, el) =>
         {
