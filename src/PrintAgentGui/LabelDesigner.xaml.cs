@@ -8,7 +8,7 @@ using System.Windows.Shapes;
 
 namespace PrintAgentGui;
 
-/// <summary>Interaktiver Layout-Designer: Textfelder frei verschieben, Rechteck-Groesse ziehen.</summary>
+/// <summary>Interactive layout designer: move the fields freely, drag a box to resize it.</summary>
 public partial class LabelDesigner
 {
     public LabelDesigner() => InitializeComponent();
@@ -22,7 +22,7 @@ public partial class LabelDesigner
     public event EventHandler<LabelElement?>? SelectionChanged;
 
     private LabelElement? _selected;
-    private double _scale = 7; // px pro mm
+    private double _scale = 7; // px per mm
 
     public void Rebuild()
     {
@@ -62,7 +62,7 @@ public partial class LabelDesigner
             Margin = new Thickness(3, 1, 3, 1), TextTrimming = TextTrimming.CharacterEllipsis,
             VerticalAlignment = VerticalAlignment.Top,
         };
-        // unsichtbarer Ziehbalken fuer Verschieben
+        // invisible drag handle for moving
         var move = new Thumb { Opacity = 0, Background = Brushes.Transparent, Cursor = Cursors.SizeAll };
         move.DragDelta += (_, e) =>
         {
@@ -76,7 +76,7 @@ public partial class LabelDesigner
         };
         // Preview event so selection happens before the thumb captures the mouse for dragging.
         move.PreviewMouseLeftButtonDown += (_, _) => Select(el, box);
-        // Groessen-Griff unten rechts
+        // resize grip, bottom right
         var grip = new Rectangle { Width = 9, Height = 9, Fill = new SolidColorBrush(Color.FromRgb(0, 120, 60)),
             HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom,
             Cursor = Cursors.SizeNWSE };
